@@ -1,0 +1,4 @@
+namespace Biz.Common.ClassesDefinition;
+
+// None carries a message.
+public enum ControlMessage { None, KeepAlive, Close }
