@@ -1,4 +1,3 @@
 namespace Biz.Common.ClassesDefinition;
 
-// None carries a message.
 public enum ControlMessage { None, KeepAlive, Close }

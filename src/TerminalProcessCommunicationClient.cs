@@ -82,7 +82,7 @@ namespace Biz.Common.TerminalProccessCommunication
 
         public void Close()
         {
-            m_Connector.Close();
+            m_Connector?.Close();
         }
     }
 }

@@ -52,5 +52,6 @@ public class ConnectionTests
         refused.Connect();
         Expect(m_Client, "error ");
         refused.Send("lost");
+        refused.Close();
     }
 }
