@@ -1,5 +1,3 @@
-using Biz.Common.ClassesDefinition;
-using Biz.Common.TerminalProccessCommunication;
 using System;
 using System.Net.Sockets;
 
